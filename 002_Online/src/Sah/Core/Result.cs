@@ -1,0 +1,5 @@
+namespace Sah.Core
+{
+    // How a match ended; None while it runs.
+    public enum Result { None, WhiteWins, BlackWins, Draw }
+}
