@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using UnityEngine;
@@ -10,6 +11,7 @@ sealed class Scene : IDisposable
 {
     public readonly GameObject Camera = new GameObject("Main Camera") { tag = "MainCamera" };
     public readonly GameObject Root = new GameObject("Game");
+    readonly List<GameObject> games = new List<GameObject>();
 
     public Scene()
     {
@@ -24,6 +26,29 @@ sealed class Scene : IDisposable
         for (int i = 0; i < count; i++) Time.Frame(seconds);
     }
 
+    // Runs frames, giving the network time, until the condition holds.
+    public static void Until(Func<bool> done)
+    {
+        for (var wait = System.Diagnostics.Stopwatch.StartNew(); !done(); System.Threading.Thread.Sleep(2))
+        {
+            Xunit.Assert.True(wait.ElapsedMilliseconds < 10000, "timed out");
+            Time.Frame(0.05f);
+        }
+    }
+
+    // The game as Unity would start it from the scene, pointed at the test's server.
+    public Game Game(int port)
+    {
+        var host = new GameObject("Game");
+        games.Add(host);
+        var game = host.AddComponent<Game>();
+        game.Port = port;
+        Frames(1);
+        return game;
+    }
+
+    public static VisualElement Ui(Game game) => game.GetComponent<UIDocument>().rootVisualElement;
+
     public static Button Button(VisualElement root, string text) => root.Query<Button>().Where(b => b.text == text).Last();
 
     public static bool Shows(VisualElement root, string text) =>
@@ -34,6 +59,7 @@ sealed class Scene : IDisposable
     public void Dispose()
     {
         UnityEngine.Object.Destroy(Root);
+        games.ForEach(UnityEngine.Object.Destroy);
         UnityEngine.Object.Destroy(Camera);
         L.Set(0);
     }

@@ -184,6 +184,8 @@ namespace UnityEngine
             return c;
         }
 
+        public void StopAllCoroutines() => coroutines.Clear();
+
         static void Step(Coroutine c)
         {
             while (c.stack.Count > 0)

@@ -1,0 +1,97 @@
+using Sah.Core;
+using UnityEngine;
+using Xunit;
+
+[Collection("Unity")]
+public class GameTests
+{
+    // A new account made on the login screen, at the menu. Each game here plays on a machine of its
+    // own, with no stored session.
+    static Game SignedUp(Scene scene, TestServer server, string name)
+    {
+        PlayerPrefs.DeleteKey("session");
+        var game = scene.Game(server.Server.Port);
+        Scene.Until(() => Scene.Button(Scene.Ui(game), "INTRĂ").enabledSelf);
+        game.Hud.Submit("Cont nou");
+        game.Hud.FillLogin(name, "password1");
+        game.Hud.Submit("CREEAZĂ CONTUL");
+        Scene.Until(() => Scene.Shows(Scene.Ui(game), "1000 tokenuri"));
+        return game;
+    }
+
+    static (Game, Game) Playing(Scene scene, TestServer server)
+    {
+        var one = SignedUp(scene, server, "ana");
+        var two = SignedUp(scene, server, "dan");
+        one.Hud.Submit("CAUTĂ ADVERSAR");
+        Scene.Until(() => one.Hud.Searching);
+        two.Hud.Submit("CAUTĂ ADVERSAR");
+        Scene.Until(() => one.Match != null && two.Match != null && !one.Hud.Versus && !two.Hud.Versus);
+        return (one, two);
+    }
+
+    [Fact]
+    public void NewAccountReachesTheMenuAndSignsOut()
+    {
+        using var server = new TestServer();
+        using var scene = new Scene();
+        var game = SignedUp(scene, server, "ana");
+        Assert.False(game.Hud.SigningIn);
+        Assert.True(Scene.Shows(Scene.Ui(game), "ana"));
+        game.Hud.Submit("Setări");
+        game.Hud.Submit("Ieși din cont");
+        Scene.Until(() => game.Hud.SigningIn);
+    }
+
+    [Fact]
+    public void WrongPasswordIsShown()
+    {
+        using var server = new TestServer();
+        Peer.Join(server.Server, "ana").Dispose();
+        using var scene = new Scene();
+        var game = scene.Game(server.Server.Port);
+        Scene.Until(() => Scene.Button(Scene.Ui(game), "INTRĂ").enabledSelf);
+        game.Hud.FillLogin("ana", "password2");
+        game.Hud.Submit("INTRĂ");
+        Scene.Until(() => Scene.Shows(Scene.Ui(game), "Numele sau parola nu este corectă."));
+    }
+
+    [Fact]
+    public void StoredSessionSignsInAgainAfterARestart()
+    {
+        using var server = new TestServer();
+        using var scene = new Scene();
+        Object.Destroy(SignedUp(scene, server, "ana").gameObject);
+        var again = scene.Game(server.Server.Port);
+        Scene.Until(() => again.Hud.PlayerName == "ana");
+        Assert.False(again.Hud.SigningIn);
+    }
+
+    [Fact]
+    public void AMoveClickedInOneGameIsSeenInTheOther()
+    {
+        using var server = new TestServer();
+        using var scene = new Scene();
+        var (one, two) = Playing(scene, server);
+        foreach (var square in new[] { 12, 28 })
+        {
+            Input.Click(one.View.ScreenPoint(square));
+            Scene.Frames(1);
+        }
+        Scene.Until(() => one.Match.Board.Squares[28] == 1 && two.Match.Board.Squares[28] == 1);
+        Assert.True(Scene.Shows(Scene.Ui(one), "1.  e4") && Scene.Shows(Scene.Ui(two), "1.  e4"));
+    }
+
+    [Fact]
+    public void ResignEndsTheGameWithTheResultShown()
+    {
+        using var server = new TestServer();
+        using var scene = new Scene();
+        var (one, two) = Playing(scene, server);
+        one.Hud.Submit("Abandonează");
+        one.Hud.Submit("Abandonează");
+        Scene.Until(() => Scene.Shows(Scene.Ui(two), "dan câștigă!"));
+        Assert.True(Scene.Shows(Scene.Ui(one), "Prin abandon\nPrimește 200 tokenuri.\n0 puncte"));
+        Assert.True(Scene.Shows(Scene.Ui(two), "Prin abandon\nPrimește 200 tokenuri.\n+20 puncte"));
+    }
+}
