@@ -17,7 +17,7 @@ public class BoardViewTests
     }
 
     // The squares that hold a piece object.
-    static int[] Occupied(BoardView view) => view.transform.Cast<Transform>()
+    internal static int[] Occupied(BoardView view) => view.transform.Cast<Transform>()
         .Where(t => Pieces.Contains(t.gameObject.name))
         .Select(t => Square(t.position)).OrderBy(s => s).ToArray();
 

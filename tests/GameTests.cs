@@ -1,3 +1,4 @@
+using System.Linq;
 using Sah.Core;
 using UnityEngine;
 using Xunit;
@@ -93,5 +94,25 @@ public class GameTests
         Scene.Until(() => Scene.Shows(Scene.Ui(two), "dan câștigă!"));
         Assert.True(Scene.Shows(Scene.Ui(one), "Prin abandon\nPrimește 200 tokenuri.\n0 puncte"));
         Assert.True(Scene.Shows(Scene.Ui(two), "Prin abandon\nPrimește 200 tokenuri.\n+20 puncte"));
+    }
+
+    [Fact]
+    public void ComputerAnswersAMoveClickedOnTheBoard()
+    {
+        using var server = new TestServer();
+        using var scene = new Scene();
+        var game = SignedUp(scene, server, "ana");
+        game.Hud.Submit("Calculator");
+        game.Hud.Submit("JOACĂ");
+        foreach (var square in new[] { 12, 28 })
+        {
+            Input.Click(game.View.ScreenPoint(square));
+            Scene.Frames(1);
+        }
+        Scene.Until(() => game.Match.Board.WhiteToMove);
+        Scene.Frames(20);
+        var occupied = Enumerable.Range(0, 64).Where(s => game.Match.Board.Squares[s] != 0);
+        Assert.Equal(occupied, BoardViewTests.Occupied(game.View));
+        Assert.Contains(Scene.Ui(game).Query<UnityEngine.UIElements.Label>().ToList(), l => l.text.StartsWith("1.  e4    "));
     }
 }

@@ -114,4 +114,14 @@ public class RulesTests
         Assert.False(wallet.Buy(0));
         Assert.Equal((700, true, false), (wallet.Coins, wallet.Owns(3), wallet.Owns(1)));
     }
+
+    [Fact]
+    public void ComputerPlaysLegalMovesTakesAHangingQueenAndMatesInOne()
+    {
+        var match = new Match(60, "r1bqkbnr/pppp1ppp/2n5/4p3/4P3/5N2/PPPP1PPP/RNBQKB1R w KQkq - 2 3");
+        for (int ply = 0; ply < 16 && !match.IsOver; ply++)
+            Assert.True(match.TryPlay(Computer.Choose(match.Board.Clone(), ply % 2)));
+        Assert.Equal(new Move(3, 35), Computer.Choose(new Board("4k3/8/8/3q4/8/8/8/3RK3 w - - 0 1"), 0));
+        Assert.Equal(new Move(0, 56), Computer.Choose(new Board("6k1/5ppp/8/8/8/8/8/R5Kn w - - 0 1"), 1));
+    }
 }

@@ -37,6 +37,7 @@ public sealed class Game : MonoBehaviour
     BoardView view;
     TcpClient tcp;
     Task connecting;
+    Task<Move> thinking;
     readonly ConcurrentQueue<(TcpClient, string)> inbox = new();
     float pingAt, retryAt;
 
@@ -74,10 +75,24 @@ public sealed class Game : MonoBehaviour
             view.SetBoard(playing ? BoardView.Better(hud.Board, opponentBoard) : hud.Board);
         };
         hud.Promote += Play;
+        hud.Play += PlayComputer;
         hud.Draw += () => { Send("DRAW"); hud.SetStatus("Ai propus remiză."); };
-        hud.Resign += () => hud.Confirm("Abandonezi?", online ? L.T("{0} pierde miza.", hud.PlayerName) : "", "Abandonează", () => Send("RESIGN"));
-        hud.Rematch += () => { Send("REMATCH"); hud.SetStatus("Aștept răspunsul adversarului..."); };
-        hud.Menu += () => { Send("LEAVE"); Menu(); };
+        hud.Resign += () => hud.Confirm("Abandonezi?", online ? L.T("{0} pierde miza.", hud.PlayerName) : "", "Abandonează", () =>
+        {
+            if (online) Send("RESIGN");
+            else match.Resign(white);
+        });
+        hud.Rematch += () =>
+        {
+            if (!online) { PlayComputer(); return; }
+            Send("REMATCH");
+            hud.SetStatus("Aștept răspunsul adversarului...");
+        };
+        hud.Menu += () =>
+        {
+            if (online) Send("LEAVE");
+            Menu();
+        };
 
         hud.SetOnline(false, 0);
         // With a stored session the menu waits for the server; without one, the login screen does.
@@ -92,6 +107,18 @@ public sealed class Game : MonoBehaviour
         // they stop short of zero until it ends the game.
         double left = match.Board.WhiteToMove ? match.WhiteSeconds : match.BlackSeconds;
         if (playing && (ply > 0 || (intro -= Time.deltaTime) <= 0) && (!online || left > Time.deltaTime)) match.Tick(Time.deltaTime);
+        if (thinking != null && thinking.IsCompleted)
+        {
+            var move = thinking.Result;
+            thinking = null;
+            if (playing) Apply(move, true);
+        }
+        // A computer game ends here; an online one when the server says so.
+        if (!online && playing && match.IsOver)
+        {
+            playing = false;
+            ShowResult(match.Result, L.T(Endings[(int)match.Reason - 1]), -1);
+        }
         if (playing && !sent && !hud.Versus && match.Board.WhiteToMove == white && Input.GetMouseButtonDown(0)
             && !hud.Blocks(Input.mousePosition))
             Click(view.Pick(Input.mousePosition));
@@ -268,6 +295,8 @@ public sealed class Game : MonoBehaviour
         selected = -1;
         playing = true;
         sent = false;
+        thinking = null;
+        intro = 0;
         view.Orbit = false;
         view.LookFrom(white);
     }
@@ -294,7 +323,7 @@ public sealed class Game : MonoBehaviour
         view.SetBoard(best);
         view.SetPosition(match.Board);
         view.ShowMarks(last, -1, null, match.Board);
-        intro = ply == 0 ? GameServer.IntroSeconds : 0;
+        if (ply == 0) intro = GameServer.IntroSeconds;
         if (ply == 0) hud.ShowVersus(hud.PlayerName, mine, hud.Board, white ? blackName : whiteName, theirs, opponentBoard, best);
     }
 
@@ -344,8 +373,38 @@ public sealed class Game : MonoBehaviour
     {
         var move = new Move(selected, promotionTo, promotion);
         selected = -1;
+        if (!online)
+        {
+            Apply(move, true);
+            Think();
+            return;
+        }
         sent = true;
         Send("MOVE", move.From, move.To, move.Promotion);
+    }
+
+    // A game against the computer at the chosen level, colour and time, with no stake.
+    void PlayComputer()
+    {
+        online = false;
+        white = hud.PlayWhite;
+        whiteName = white ? hud.PlayerName : L.T("Calculator");
+        blackName = white ? L.T("Calculator") : hud.PlayerName;
+        NewMatch(hud.Time * 60);
+        hud.ShowGame(0, -1, -1);
+        view.SetBoard(hud.Board);
+        view.SetPosition(match.Board);
+        view.ShowMarks(null, -1, null, match.Board);
+        Think();
+    }
+
+    // The computer thinks off the frames, on a copy of the position.
+    void Think()
+    {
+        if (match.IsOver || match.Board.WhiteToMove == white) return;
+        var board = match.Board.Clone();
+        int level = hud.Level;
+        thinking = Task.Run(() => Computer.Choose(board, level));
     }
 
     void Apply(Move move, bool animate)
