@@ -69,7 +69,7 @@ public class GameTests
     }
 
     [Fact]
-    public void AMoveClickedInOneGameIsSeenInTheOther()
+    public void AMoveClickedInOneGameIsSeenInTheOtherAndAfterItsRestart()
     {
         using var server = new TestServer();
         using var scene = new Scene();
@@ -81,6 +81,9 @@ public class GameTests
         }
         Scene.Until(() => one.Match.Board.Squares[28] == 1 && two.Match.Board.Squares[28] == 1);
         Assert.True(Scene.Shows(Scene.Ui(one), "1.  e4") && Scene.Shows(Scene.Ui(two), "1.  e4"));
+        Object.Destroy(two.gameObject);
+        var back = scene.Game(server.Server.Port);
+        Scene.Until(() => back.Match != null && back.Match.Board.Squares[28] == 1 && Scene.Shows(Scene.Ui(back), "1.  e4"));
     }
 
     [Fact]
@@ -114,5 +117,59 @@ public class GameTests
         var occupied = Enumerable.Range(0, 64).Where(s => game.Match.Board.Squares[s] != 0);
         Assert.Equal(occupied, BoardViewTests.Occupied(game.View));
         Assert.Contains(Scene.Ui(game).Query<UnityEngine.UIElements.Label>().ToList(), l => l.text.StartsWith("1.  e4    "));
+    }
+
+    [Fact]
+    public void DrawIsOfferedAndAcceptedThenARematchStartsAndMenuLeavesTheRoom()
+    {
+        using var server = new TestServer();
+        using var scene = new Scene();
+        var (one, two) = Playing(scene, server);
+        one.Hud.Submit("Remiză");
+        Scene.Until(() => Scene.Shows(Scene.Ui(two), "Adversarul propune remiză. Fiecare își primește miza înapoi."));
+        two.Hud.Submit("Accept");
+        Scene.Until(() => Scene.Shows(Scene.Ui(one), "De comun acord\nFiecare își primește înapoi 100 tokenuri.\n0 puncte"));
+        one.Hud.Submit("Revanșă");
+        Scene.Until(() => Scene.Shows(Scene.Ui(two), "Adversarul vrea revanșa!"));
+        two.Hud.Submit("Revanșă");
+        Scene.Until(() => one.Hud.Versus && two.Hud.Versus);
+        Scene.Until(() => !one.Hud.Versus);
+        one.Hud.Submit("Abandonează");
+        one.Hud.Submit("Abandonează");
+        Scene.Until(() => Scene.Shows(Scene.Ui(two), "Meniu"));
+        two.Hud.Submit("Meniu");
+        Scene.Until(() => Scene.Shows(Scene.Ui(one), "Adversarul a plecat."));
+    }
+
+    [Fact]
+    public void ShopAndRankingAnswerFromTheServer()
+    {
+        using var server = new TestServer();
+        using var scene = new Scene();
+        var game = SignedUp(scene, server, "ana");
+        game.Hud.Submit("Clasament");
+        Scene.Until(() => Scene.Shows(Scene.Ui(game), "Încă nu a jucat nimeni."));
+        game.Hud.Submit("Închide");
+        game.Hud.Submit("Magazin");
+        game.Hud.Submit("300 Coins");
+        game.Hud.Submit("Cumpără");
+        Scene.Until(() => Scene.Shows(Scene.Ui(game), "Ai 700 Coins"));
+        game.Hud.Submit("Folosește");
+        Assert.Equal(3, game.Hud.Board);
+    }
+
+    [Fact]
+    public void LostConnectionComesBackAndTellsThatTheGameEnded()
+    {
+        using var server = new TestServer();
+        using var scene = new Scene();
+        var (one, two) = Playing(scene, server);
+        Object.Destroy(one.gameObject);
+        Scene.Until(() => Scene.Shows(Scene.Ui(two), "Adversarul s-a deconectat."));
+        server.Restart();
+        Scene.Until(() => Scene.Shows(Scene.Ui(two), "Conexiune pierdută. Reconectez..."));
+        two.Port = server.Server.Port;
+        Scene.Until(() => Scene.Shows(Scene.Ui(two), "Meciul s-a încheiat cât ai fost deconectat."));
+        Assert.True(Scene.Shows(Scene.Ui(two), "1000 tokenuri"));
     }
 }

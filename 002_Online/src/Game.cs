@@ -72,7 +72,7 @@ public sealed class Game : MonoBehaviour
         hud.BoardChanged += () =>
         {
             Send("BOARD", hud.Board);
-            view.SetBoard(playing ? BoardView.Better(hud.Board, opponentBoard) : hud.Board);
+            view.SetBoard(playing && online ? BoardView.Better(hud.Board, opponentBoard) : hud.Board);
         };
         hud.Promote += Play;
         hud.Play += PlayComputer;
@@ -217,7 +217,6 @@ public sealed class Game : MonoBehaviour
                 hud.PlayerName = f[8];
                 hud.SetOnline(true, int.Parse(f[1]));
                 Record(f, 3);
-                Send("BOARD", hud.Board);
                 if (f[2] == "0" && online && playing)
                 {
                     Menu();

@@ -10,7 +10,6 @@ namespace UnityEngine.UIElements
     public enum PickingMode { Position, Ignore }
     public enum DisplayStyle { Flex, None }
     public enum TrickleDown { NoTrickleDown, TrickleDown }
-    public enum EventModifiers { None }
 
     public struct StyleEnum<T> where T : struct
     {
@@ -94,9 +93,7 @@ namespace UnityEngine.UIElements
 
     public sealed class KeyDownEvent : EventBase<KeyDownEvent>
     {
-        public KeyCode keyCode { get; private set; }
-        public char character { get; private set; }
-        public static KeyDownEvent GetPooled(char c, KeyCode key, EventModifiers modifiers) => new KeyDownEvent { character = c, keyCode = key };
+        public KeyCode keyCode;
     }
 
     public sealed class ChangeEvent<T> : EventBase<ChangeEvent<T>>
@@ -192,7 +189,6 @@ namespace UnityEngine.UIElements
 
         public void AddToClassList(string c) => classes.Add(c);
         public void RemoveFromClassList(string c) => classes.Remove(c);
-        public bool ClassListContains(string c) => classes.Contains(c);
         public void EnableInClassList(string c, bool on) { if (on) classes.Add(c); else classes.Remove(c); }
         public void SetEnabled(bool value) => enabledSelf = value;
 
