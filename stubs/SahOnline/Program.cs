@@ -1,7 +1,9 @@
 // Stand-in for Unity's player: it makes what the scene would hold, a main camera and the game's
 // object, and runs the frames until Application.Quit. Nothing is drawn: the texts on screen are
-// printed whenever they change.
+// printed whenever they change. When its input is not a terminal, each line of it is the player's
+// hand: "press CAPTION", "login NAME PASSWORD" or "click SQUARE" (e2).
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
@@ -12,10 +14,21 @@ var running = true;
 Application.quitting += () => running = false;
 new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
 var game = new GameObject("Game").AddComponent<Game>();
+var hand = new ConcurrentQueue<string[]>();
+if (Console.IsInputRedirected)
+    new Thread(() => { for (string line; (line = Console.ReadLine()) != null;) hand.Enqueue(line.Split(' ', 2)); }) { IsBackground = true }.Start();
 var clock = Stopwatch.StartNew();
 string shown = "";
 for (double last = 0; running; Thread.Sleep(16))
 {
+    if (hand.TryDequeue(out var act) && act.Length == 2)
+        try
+        {
+            if (act[0] == "press") game.Hud.Submit(act[1]);
+            else if (act[0] == "login") game.Hud.FillLogin(act[1].Split(' ')[0], act[1].Split(' ').Last());
+            else if (act[0] == "click") Input.Click(game.View.ScreenPoint(act[1][0] - 'a' + (act[1][1] - '1') * 8));
+        }
+        catch (Exception) { Console.WriteLine("? " + string.Join(" ", act)); }
     double now = clock.Elapsed.TotalSeconds;
     Time.Frame((float)(now - last));
     last = now;
