@@ -30,7 +30,11 @@ namespace UnityEngine
             else if (o is Component c)
             {
                 c.gameObject.components.Remove(c);
-                if (c is MonoBehaviour b) b.Call("OnDestroy");
+                if (c is MonoBehaviour b)
+                {
+                    MonoBehaviour.Live.Remove(b);
+                    b.Call("OnDestroy");
+                }
             }
             o.destroyed = true;
         }
@@ -167,7 +171,6 @@ namespace UnityEngine
 
         internal void Call(string message)
         {
-            if (message == "OnDestroy") Live.Remove(this);
             var key = (GetType(), message);
             if (!messages.TryGetValue(key, out var method))
                 messages[key] = method = GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes);
