@@ -100,20 +100,27 @@ public class GameTests
     }
 
     [Fact]
-    public void ComputerAnswersAMoveClickedOnTheBoard()
+    public void ComputerAnswersClickedMovesAndAQuickAnswerWaitsForTheGlides()
     {
         using var server = new TestServer();
         using var scene = new Scene();
         var game = SignedUp(scene, server, "ana");
         game.Hud.Submit("Calculator");
         game.Hud.Submit("JOACĂ");
-        foreach (var square in new[] { 12, 28 })
+        // 1. e4 Cc6 2. b4 Cxb4, each move clicked as soon as the computer at Mediu has answered:
+        // the knight still glides to c6 when it takes on b4.
+        foreach (var (from, to) in new[] { (12, 28), (9, 25) })
         {
-            Input.Click(game.View.ScreenPoint(square));
+            foreach (var square in new[] { from, to })
+            {
+                Input.Click(game.View.ScreenPoint(square));
+                Scene.Frames(1);
+            }
+            System.Threading.Thread.Sleep(500);
             Scene.Frames(1);
         }
-        Scene.Until(() => game.Match.Board.WhiteToMove);
-        Scene.Frames(20);
+        Scene.Frames(40);
+        Assert.Equal(-2, game.Match.Board.Squares[25]);
         var occupied = Enumerable.Range(0, 64).Where(s => game.Match.Board.Squares[s] != 0);
         Assert.Equal(occupied, BoardViewTests.Occupied(game.View));
         Assert.Contains(Scene.Ui(game).Query<UnityEngine.UIElements.Label>().ToList(), l => l.text.StartsWith("1.  e4    "));

@@ -39,6 +39,7 @@ public sealed class Game : MonoBehaviour
     Task connecting;
     Task<Move> thinking;
     readonly ConcurrentQueue<(TcpClient, string)> inbox = new();
+    readonly Queue<(Board, Move)> glides = new();
     float pingAt, retryAt;
 
     Match match;
@@ -289,6 +290,7 @@ public sealed class Game : MonoBehaviour
     {
         match = new Match(seconds, StartPosition);
         view.StopAllCoroutines();
+        glides.Clear();
         ply = 0;
         last = null;
         selected = -1;
@@ -412,12 +414,19 @@ public sealed class Game : MonoBehaviour
         if (!match.TryPlay(move)) return;
         hud.AddMove(ply++, Notation(before, move));
         last = move;
-        if (animate) view.StartCoroutine(Animate(before, move));
+        if (!animate) return;
+        // A move glides only once the one before it has landed, so that the view keeps in step.
+        glides.Enqueue((before, move));
+        if (glides.Count == 1) view.StartCoroutine(Animate());
     }
 
-    IEnumerator Animate(Board before, Move move)
+    IEnumerator Animate()
     {
-        yield return view.Animate(before, move);
+        while (glides.TryPeek(out var glide))
+        {
+            yield return view.Animate(glide.Item1, glide.Item2);
+            glides.Dequeue();
+        }
         view.ShowMarks(last, selected, match.Board.Moves(), match.Board);
     }
 
