@@ -20,15 +20,22 @@ public class GameTests
         return game;
     }
 
-    static (Game, Game) Playing(Scene scene, TestServer server)
+    static (Game, Game) Playing(Scene scene, TestServer server, int stake = 100)
     {
         var one = SignedUp(scene, server, "ana");
         var two = SignedUp(scene, server, "dan");
+        one.Hud.Stake = two.Hud.Stake = stake;
+        Find(one, two);
+        return (one, two);
+    }
+
+    static void Find(Game one, Game two)
+    {
         one.Hud.Submit("CAUTĂ ADVERSAR");
         Scene.Until(() => one.Hud.Searching);
         two.Hud.Submit("CAUTĂ ADVERSAR");
-        Scene.Until(() => one.Match != null && two.Match != null && !one.Hud.Versus && !two.Hud.Versus);
-        return (one, two);
+        Scene.Until(() => one.Hud.Versus && two.Hud.Versus);
+        Scene.Until(() => !one.Hud.Versus && !two.Hud.Versus);
     }
 
     [Fact]
@@ -127,15 +134,15 @@ public class GameTests
     }
 
     [Fact]
-    public void DrawIsOfferedAndAcceptedThenARematchStartsAndMenuLeavesTheRoom()
+    public void DrawIsOfferedAndAcceptedThenARematchStartsAndMenuLeavesTheRoomAndAnUnstakedRematchSaysWhy()
     {
         using var server = new TestServer();
         using var scene = new Scene();
-        var (one, two) = Playing(scene, server);
+        var (one, two) = Playing(scene, server, 500);
         one.Hud.Submit("Remiză");
         Scene.Until(() => Scene.Shows(Scene.Ui(two), "Adversarul propune remiză. Fiecare își primește miza înapoi."));
         two.Hud.Submit("Accept");
-        Scene.Until(() => Scene.Shows(Scene.Ui(one), "De comun acord\nFiecare își primește înapoi 100 tokenuri.\n0 puncte"));
+        Scene.Until(() => Scene.Shows(Scene.Ui(one), "De comun acord\nFiecare își primește înapoi 500 tokenuri.\n0 puncte"));
         one.Hud.Submit("Revanșă");
         Scene.Until(() => Scene.Shows(Scene.Ui(two), "Adversarul vrea revanșa!"));
         two.Hud.Submit("Revanșă");
@@ -146,6 +153,18 @@ public class GameTests
         Scene.Until(() => Scene.Shows(Scene.Ui(two), "Meniu"));
         two.Hud.Submit("Meniu");
         Scene.Until(() => Scene.Shows(Scene.Ui(one), "Adversarul a plecat."));
+        // ana loses her last 500 tokens, and the rematch cannot lock the stakes.
+        Find(one, two);
+        one.Hud.Submit("Abandonează");
+        one.Hud.Submit("Abandonează");
+        Scene.Until(() => Scene.Shows(Scene.Ui(one), "Revanșă") && Scene.Shows(Scene.Ui(two), "Revanșă"));
+        one.Hud.Submit("Revanșă");
+        two.Hud.Submit("Revanșă");
+        const string notice = "Nu sunt destule tokenuri pentru miza aceasta.";
+        Scene.Until(() => Scene.Shows(Scene.Ui(one), notice) && Scene.Shows(Scene.Ui(two), notice));
+        System.Threading.Thread.Sleep(200);
+        Scene.Frames(1);
+        Assert.True(Scene.Shows(Scene.Ui(one), notice) && Scene.Shows(Scene.Ui(two), notice));
     }
 
     [Fact]

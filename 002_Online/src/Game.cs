@@ -263,6 +263,8 @@ public sealed class Game : MonoBehaviour
                 hud.SetStatus(f[1] == "1" ? "Adversarul s-a deconectat." : "");
                 break;
             case "LEFT":
+                // A room that a refused rematch closed finds the player on the menu already.
+                if (!online) break;
                 Menu();
                 hud.SetNotice("Adversarul a plecat.");
                 break;
@@ -280,7 +282,7 @@ public sealed class Game : MonoBehaviour
 
     void Menu()
     {
-        playing = false;
+        online = playing = false;
         hud.ShowMenu();
         view.Orbit = true;
         view.SetBoard(hud.Board);
