@@ -75,7 +75,7 @@ public class HudTests
     }
 
     [Fact]
-    public void LanguageChangeTranslatesTheButtonsAndIsRemembered()
+    public void LanguageChangeTranslatesTheButtonsButNoNameAndIsRemembered()
     {
         using var scene = new Scene();
         var root = scene.Root.AddComponent<UIDocument>().rootVisualElement;
@@ -84,6 +84,9 @@ public class HudTests
         hud.Submit("English");
         Assert.NotNull(Scene.Button(root, "FIND OPPONENT"));
         Assert.NotNull(Scene.Button(root, "Shop"));
+        // A name is shown as it is, even one that is also a word the game translates.
+        hud.ShowTop(new[] { "TOP", "1", "Greu", "20" });
+        Assert.True(Scene.Shows(root, "Greu"));
         L.Load();
         Assert.Equal(1, L.Current);
     }

@@ -530,7 +530,7 @@ public sealed class Hud
         var who = Add(side, "row versus-name");
         Emblem(who, points, 110);
         var names = Add(who, "column");
-        Text(names, name, "dialog-title");
+        Text(names, "", "dialog-title").text = name;
         Text(names, LevelText(points), "top-points");
         return side;
     }
@@ -559,7 +559,7 @@ public sealed class Hud
             // int.Parse throws if the points field is not a whole number.
             int points = int.Parse(f[i + 1]);
             Emblem(row, points, 50);
-            Text(row, f[i], "grow");
+            Text(row, "", "grow").text = f[i];
             Text(row, LevelText(points), "top-points");
         }
         Btn(box, "Închide", () => dialog.style.display = DisplayStyle.None, "primary");

@@ -25,7 +25,7 @@ for (double last = 0; running; Thread.Sleep(16))
         try
         {
             if (act[0] == "press") game.Hud.Submit(act[1]);
-            else if (act[0] == "login") game.Hud.FillLogin(act[1].Split(' ')[0], act[1].Split(' ').Last());
+            else if (act[0] == "login") game.Hud.FillLogin(act[1].Split(' ')[0], act[1].Split(' ', 2)[1]);
             else if (act[0] == "click") Input.Click(game.View.ScreenPoint(act[1][0] - 'a' + (act[1][1] - '1') * 8));
         }
         catch (Exception) { Console.WriteLine("? " + string.Join(" ", act)); }
