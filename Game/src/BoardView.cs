@@ -173,10 +173,10 @@ public sealed class BoardView : MonoBehaviour
         pieces[m.From] = null;
         if (before.IsCastling(m))
         {
-            bool king = m.To > m.From;
+            bool kingSide = m.To > m.From;
             // King side: rook moves from To+1 to To-1; queen side: from To-2 to To+1. For a king
             // on e1 going to g1, the rook goes h1 to f1.
-            int from = king ? m.To + 1 : m.To - 2, to = king ? m.To - 1 : m.To + 1;
+            int from = kingSide ? m.To + 1 : m.To - 2, to = kingSide ? m.To - 1 : m.To + 1;
             pieces[to] = pieces[from];
             pieces[from] = null;
             // The rook glide runs as a separate coroutine alongside the king's.
@@ -329,7 +329,7 @@ public sealed class BoardView : MonoBehaviour
         fittedAspect = cam.aspect;
         // Top is the far-edge depth used for fitting; the "Lion" style needs the most room.
         float top = Boards[shown] == "Lion" ? 6.4f : largeFrame ? 5.9f : 4.8f;
-        float marginX = largeFrame ? 0.3f : 1.1f, marginY = largeFrame ? 0.005f : 0.03f;
+        float farLift = largeFrame ? 0.3f : 1.1f, marginY = largeFrame ? 0.005f : 0.03f;
         distance = 15f;
         // Pulls the camera back in 0.25 steps until all four board corners fit the viewport
         // margins, capped at 100.
@@ -340,8 +340,8 @@ public sealed class BoardView : MonoBehaviour
             for (int c = 0; c < 4; c++)
             {
                 // Bits of c pick the corner: bit 0 chooses left or right at ±4.8, and bit 1
-                // chooses near (-top) or far (+top), with the far corners raised by marginX.
-                Vector3 corner = new Vector3((c & 1) * 9.6f - 4.8f, (c & 2) > 0 ? marginX : 0f, (c & 2) * top - top);
+                // chooses near (-top) or far (+top), with the far corners raised by farLift.
+                Vector3 corner = new Vector3((c & 1) * 9.6f - 4.8f, (c & 2) > 0 ? farLift : 0f, (c & 2) * top - top);
                 Vector3 p = cam.WorldToViewportPoint(corner);
                 fits &= p.x > 0.02f && p.x < 0.98f && p.y > marginY && p.y < 1f - marginY;
             }

@@ -186,11 +186,11 @@ public sealed class Hud
 
     void RefreshChoices()
     {
-        foreach (var page in choices)
+        foreach (var choice in choices)
         {
-            page.button.text = page.text();
-            page.button.SetEnabled(page.enabled());
-            page.button.EnableInClassList("on", page.on());
+            choice.button.text = choice.text();
+            choice.button.SetEnabled(choice.enabled());
+            choice.button.EnableInClassList("on", choice.on());
         }
         Visible(newAccount, repeated.parent);
         enter.text = L.T(newAccount ? "CREEAZĂ CONTUL" : "INTRĂ");

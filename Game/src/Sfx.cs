@@ -93,7 +93,7 @@ public static class Sfx
     {
         // This echo delay is in samples: 1010 is about 23 ms. The other two, 1630 and 2390, are
         // about 37 and 54 ms.
-        const float head = 1010;
+        const int firstEcho = 1010;
 
         // The buffer length is fixed by the duration. Anything a fill places past it is cut off,
         // so a note starting after the end is silent.
@@ -107,10 +107,10 @@ public static class Sfx
             float pass = raw[s];
 
             // Echoes for a sense of room.
-            const float pitch = 1630;
+            const int secondEcho = 1630;
             // The echoes read raw, not data, so echoes never feed back into themselves.
-            if (s > head) pass += .16f * raw[s - (int)head];
-            if (s > pitch) pass += .11f * raw[s - (int)pitch];
+            if (s > firstEcho) pass += .16f * raw[s - firstEcho];
+            if (s > secondEcho) pass += .11f * raw[s - secondEcho];
             if (s > 2390) pass += .07f * raw[s - 2390];
 
             // This is a one-pole low-pass filter. Each sample moves 62% of the way toward the
