@@ -9,8 +9,8 @@ namespace Sah.Core
     public static class League
     {
         public static readonly string[] Names = { "Bronz", "Argint", "Aur", "Platină", "Diamant" };
-        public const int PerLevel = 100;
-        private const int Divisions = 5, Top = 2000, Win = 20, Loss = 15, SeriesGames = 3;
+        public const int PerLevel = 100, Top = 2000;
+        private const int Divisions = 5, Win = 20, Loss = 15, SeriesGames = 3;
         private static readonly string[] Roman = { "V", "IV", "III", "II", "I" };
 
         private static int PointsOf(int shown) => shown % 1000000;

@@ -534,7 +534,7 @@ namespace Sah.Online
             room.WhiteChange = Count(white, score);
             room.BlackChange = Count(black, 1 - score);
             foreach (var r in new[] { white, black })
-                if (r.Points < 2000) r.Place = 0;
+                if (r.Points < League.Top) r.Place = 0;
             SharePlaces();
         }
 
@@ -553,7 +553,7 @@ namespace Sah.Online
         {
             // Ties on points keep the earlier, higher place first, then fall back to account id.
             // This gives a fixed order across calls.
-            var ranked = records.Where(r => r.Value.Points >= 2000)
+            var ranked = records.Where(r => r.Value.Points >= League.Top)
                 .OrderByDescending(r => r.Value.Points)
                 .ThenByDescending(r => r.Value.Place)
                 .ThenBy(r => r.Key, StringComparer.Ordinal)
